@@ -90,12 +90,14 @@ static void readStats(const char *bcm, CDRPullStatistics *stats)
 static int writeStats(const char *bcm, const CDRPullStatistics *stats)
 {
 	char path[4200];
+	size_t written;
 	FILE *f;
 
 	snprintf(path, sizeof path, "%s/stats", bcm);
 	if (!(f = fopen(path, "wb")))
 		return ERROR_LOGGING_RESULTS;
-	return fwrite(stats, sizeof *stats, 1, f) == 1 && !fclose(f) ? NO_ERROR : ERROR_LOGGING_RESULTS;
+	written = fwrite(stats, sizeof *stats, 1, f);
+	return !fclose(f) && written == 1 ? NO_ERROR : ERROR_LOGGING_RESULTS;
 }
 
 /* Prepares the files of cdr/, only those last written from start to stop where they are given. */
