@@ -170,7 +170,7 @@ int CDRPull_GetFiles(const char *ipAddress, const char *userID, const char *pass
 	if (rc)
 		return done(__func__, rc);
 	readStats(bcm, &stats);
-	for (i = 0; i < preparedCount && !rc; i++) {
+	for (i = 0; i < preparedCount; i++) {
 		snprintf(from, sizeof from, "%s/cdr/%s", bcm, prepared[i]);
 		snprintf(to, sizeof to, "%s/%s", destinationFolder, prepared[i]);
 		in = fopen(from, "rb");
