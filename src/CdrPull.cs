@@ -237,11 +237,11 @@ namespace CdrWrapper
 				// int.MaxValue still reaches native code unchanged.
 				CdrPullResult result2 = GetFiles(mLogFolder, (int)_pullTransferSize, callBack);
 
-				// Finish runs whatever GetFiles returned, error or not. Its own code replaces
-				// GetFiles' code as the value returned to the caller.
+				// Finish runs whatever GetFiles returned, error or not. GetFiles' error, if any, is
+				// the value returned to the caller; else Finish's own code.
 				CdrPullResult result3 = Finish((int)result2);
 				
-				return result3.ToString();
+				return (result2 != CdrPullResult.CDRP_NO_ERROR ? result2 : result3).ToString();
 			}
 			else
 				return result.ToString();

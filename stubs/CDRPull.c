@@ -230,7 +230,7 @@ int CDRPull_Finish(const char *ipAddress, const char *userID, const char *passwo
 			snprintf(stats.mrFailReason, sizeof stats.mrFailReason, "%d", returnCode);
 	}
 	clearPrepared();
-	return done(__func__, writeStats(bcm, &stats) ? ERROR_LOGGING_RESULTS : returnCode);
+	return done(__func__, writeStats(bcm, &stats) ? ERROR_LOGGING_RESULTS : NO_ERROR);
 }
 
 int CDRPull_GetStatistics(const char *ipAddress, const char *userID, const char *password,
