@@ -51,15 +51,14 @@ namespace CdrWrapper
 
 		protected CdrPullResult PrepareBCM(bool mDeleteWhenDone, bool mZipBeforeTransfer)
 		{
-			// Both flags are passed as false here, so mDeleteWhenDone and mZipBeforeTransfer have
-			// no effect. The ref writes the size reported by native code into _pullTransferSize,
-			// and GetData reads that field later.
+			// The ref writes the size reported by native code into _pullTransferSize, and GetData
+			// reads that field later.
 			int rc = CDRPull_PrepareBCM(
 				_bcmIP, 
 				_username, 
 				_password, 
-				false, 
-				false,
+				mDeleteWhenDone, 
+				mZipBeforeTransfer,
 				ref _pullTransferSize);
 
 			// The cast throws for no value. A native code missing from CdrPullResult stays an
@@ -149,8 +148,8 @@ namespace CdrWrapper
 			int rc = CDRPull_RangePrepareBCM(_bcmIP, 
 				_username, 
 				_password, 
-				false, 
-				false, 
+				mDeleteWhenDone, 
+				mZipBeforeTransfer, 
 				myStartTime, 
 				myEndTime, 
 				ref _pullTransferSize);
