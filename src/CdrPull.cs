@@ -248,10 +248,11 @@ namespace CdrWrapper
 
 		public CDRPullStatistics GetStatsFromBCM()
 		{
-			// Debug mode is switched on every time statistics are fetched, and nothing here
-			// switches it off again.
+			// Debug mode is switched on while statistics are fetched, and off again after.
 			Debug(true);
-			return GetStatistics();
+			CDRPullStatistics stats = GetStatistics();
+			Debug(false);
+			return stats;
 		}
 
 
