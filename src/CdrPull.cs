@@ -140,8 +140,6 @@ namespace CdrWrapper
 			bool mDeleteWhenDone, 
 			bool mZipBeforeTransfer)
 		{
-			IntPtr myPullTransferSize = new IntPtr();
-
 			FILETIME myStartTime = DateTimeToFiletime(mStartDate);
 			FILETIME myEndTime = DateTimeToFiletime(mEndDate);
 
@@ -188,8 +186,6 @@ namespace CdrWrapper
 			Marshal.StructureToPtr(stats, _stats, true);
 
 			int rc = CDRPull_GetStatistics(_bcmIP, _username, _password, _stats);
-
-			CdrPullResult myRc = (CdrPullResult)rc;
 
 			// Statistics are read back whatever rc is. On failure the caller gets whatever the
 			// buffer holds, which may be the zero-filled strings from before the call.
