@@ -165,7 +165,7 @@ namespace CdrWrapper
 		
 		protected CDRPullStatistics GetStatistics()
 		{
-			IntPtr _stats = new IntPtr();
+			IntPtr unmanagedStats = new IntPtr();
 			CDRPullStatistics stats = new CDRPullStatistics();
 
 			// Each ByValTStr field is marshalled as a fixed-length inline buffer. The strings are
@@ -180,17 +180,17 @@ namespace CdrWrapper
 			int nStructSize = System.Runtime.InteropServices.Marshal.SizeOf(stats);
 			// Any exception between allocation and FreeHGlobal leaks this block, because there is
 			// no try/finally around it.
-			_stats = Marshal.AllocHGlobal(nStructSize);
+			unmanagedStats = Marshal.AllocHGlobal(nStructSize);
 
 			// Create unmanaged copy of the statistics
-			Marshal.StructureToPtr(stats, _stats, true);
+			Marshal.StructureToPtr(stats, unmanagedStats, true);
 
-			int rc = CDRPull_GetStatistics(_bcmIP, _username, _password, _stats);
+			int rc = CDRPull_GetStatistics(_bcmIP, _username, _password, unmanagedStats);
 
 			// Statistics are read back whatever rc is. On failure the caller gets whatever the
 			// buffer holds, which may be the zero-filled strings from before the call.
-			stats = (CDRPullStatistics)Marshal.PtrToStructure(_stats, typeof(CDRPullStatistics));
-			Marshal.FreeHGlobal(_stats);
+			stats = (CDRPullStatistics)Marshal.PtrToStructure(unmanagedStats, typeof(CDRPullStatistics));
+			Marshal.FreeHGlobal(unmanagedStats);
 
 			return stats;
 		}
@@ -230,13 +230,13 @@ namespace CdrWrapper
 				// _pullTransferSize was filled in by PrepareBCM just before this. Casting it to
 				// int and back to UInt32 inside GetFiles keeps the same bits, so a size above
 				// int.MaxValue still reaches native code unchanged.
-				CdrPullResult result2 = GetFiles(mLogFolder, (int)_pullTransferSize, callBack);
+				CdrPullResult filesResult = GetFiles(mLogFolder, (int)_pullTransferSize, callBack);
 
 				// Finish runs whatever GetFiles returned, error or not. GetFiles' error, if any, is
 				// the value returned to the caller; else Finish's own code.
-				CdrPullResult result3 = Finish((int)result2);
+				CdrPullResult finishResult = Finish((int)filesResult);
 				
-				return (result2 != CdrPullResult.CDRP_NO_ERROR ? result2 : result3).ToString();
+				return (filesResult != CdrPullResult.CDRP_NO_ERROR ? filesResult : finishResult).ToString();
 			}
 			else
 				return result.ToString();
