@@ -29,8 +29,6 @@ namespace CdrWrapper
 		public string Username
 		{
 			get {return _username; }
-			// Pull_Callback is static and raises a static event, so every CdrPull instance shares
-			// the same FilePulled subscribers.
 			set {_username = value; }
 		}
 
@@ -290,6 +288,8 @@ namespace CdrWrapper
 			return 0;
 		}
 
+		// Pull_Callback is static and raises a static event, so every CdrPull instance shares
+		// the same FilePulled subscribers.
 		public static event FilePulledEventHandler FilePulled = delegate {};
 	}
 
